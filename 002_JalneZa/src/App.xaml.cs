@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace JalneZa
+{
+    public partial class App : Application
+    {
+    }
+}
