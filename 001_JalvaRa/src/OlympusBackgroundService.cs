@@ -263,9 +263,10 @@ namespace JalvaRa
 
         /// <summary>
         /// Uploads all audio files from the device that have not been marked as uploaded
-        /// or have been modified since the last upload.
+        /// or have been modified since the last upload; with uploadFrom, only those last written
+        /// on or after it. FolderBackgroundService uploads its folders through it too.
         /// </summary>
-        private async Task UploadFromDevice(string devicePath, CancellationToken stoppingToken)
+        internal async Task UploadFromDevice(string devicePath, CancellationToken stoppingToken, DateTime? uploadFrom = null)
         {
             var files = Helper.SearchForAudioFiles(devicePath);
 
@@ -273,6 +274,9 @@ namespace JalvaRa
             {
                 if (stoppingToken.IsCancellationRequested)
                     break;
+
+                if (uploadFrom != null && File.GetLastWriteTime(file) < uploadFrom)
+                    continue;
 
                 // The marker sits beside the audio file on the device, e.g. "D:\DSS\A001.DS2"
                 // gives "D:\DSS\A001.DS2.uploaded".
