@@ -24,7 +24,7 @@ namespace JalvaRa.Tests
 
         /// <summary>
         /// appsettings.json as the settings window writes it: the recordings folder and an empty
-        /// entry to upload from, one folder to copy the recorders' files to.
+        /// entry to upload from, two folders to copy the recorders' files to.
         /// </summary>
         private ServiceRun(bool deleteFilesAfterCopy)
         {
@@ -36,7 +36,7 @@ namespace JalvaRa.Tests
                 LorvivelEndpoint = _url,
                 MonitorPaths = new[] { Path.Combine(Root, "recordings"), "" },
                 UseOlympus = true,
-                OlympusSaveLocation = new[] { Path.Combine(Root, "saved") },
+                OlympusSaveLocation = new[] { Path.Combine(Root, "saved"), Path.Combine(Root, "saved2") },
                 DeleteFilesAfterCopy = deleteFilesAfterCopy
             }));
             Environment.SetEnvironmentVariable("VOLUMES_DIR", Path.Combine(Root, "volumes"));

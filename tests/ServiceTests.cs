@@ -11,8 +11,10 @@ namespace JalvaRa.Tests
             await run.SendCredentials("p", updateCredentials: true);
             var volume = run.PlugIn("recorder", "DSS_FLDA/A001.DS2", "DSS_FLDA/A002.dss");
             var saved = Path.Combine(run.Root, "saved");
+            var saved2 = Path.Combine(run.Root, "saved2");
 
             await ServiceRun.WaitUntil(() => Directory.Exists(saved) && Directory.GetFiles(saved).Length == 2
+                && Directory.Exists(saved2) && Directory.GetFiles(saved2).Length == 2
                 && (!deleteFilesAfterCopy || Directory.GetFiles(volume, "*", SearchOption.AllDirectories).Length == 0));
 
             Assert.Equal(["A001.DS2", "A002.dss"], run.Uploaded());
@@ -28,13 +30,14 @@ namespace JalvaRa.Tests
         [Fact]
         public async Task UploadRules()
         {
-            await using var run = await ServiceRun.StartAsync();
+            await using var run = await ServiceRun.StartAsync(deleteFilesAfterCopy: true);
             var saved = Path.Combine(run.Root, "saved");
 
-            // A refused upload leaves no marker; the file is still copied.
+            // A refused upload leaves no marker; the file is still copied, but stays on the
+            // recorder (checked at the end, when its copying is long over).
             await run.SendCredentials("wrong", updateCredentials: true);
             var refused = run.PlugIn("refused", "DSS_FLDA/A001.DS2");
-            await ServiceRun.WaitUntil(() => File.Exists(Path.Combine(saved, "A001.DS2")));
+            await ServiceRun.WaitUntil(() => File.Exists(Path.Combine(run.Root, "saved2", "A001.DS2")));
             Assert.Empty(run.Uploaded());
             Assert.False(File.Exists(Path.Combine(refused, "DSS_FLDA", "A001.DS2.uploaded")));
 
@@ -45,10 +48,10 @@ namespace JalvaRa.Tests
             var prepared = Path.Combine(run.Root, "prepared", "marked");
             ServiceRun.Write(prepared, "DSS_FLDA/B001.wav", "DSS_FLDA/B001.wav.uploaded");
             File.SetLastWriteTime(Path.Combine(prepared, "DSS_FLDA", "B001.wav"), DateTime.Now.AddHours(-1));
-            var marked = run.PlugIn("marked", "DSS_FLDA/B002.MP3");
+            run.PlugIn("marked", "DSS_FLDA/B002.MP3");
             await ServiceRun.WaitUntil(() => File.Exists(Path.Combine(saved, "B001.wav")) && File.Exists(Path.Combine(saved, "B002.MP3")));
             Assert.Equal(["B002.MP3"], run.Uploaded());
-            Assert.True(File.Exists(Path.Combine(marked, "DSS_FLDA", "B002.MP3.uploaded")));
+            Assert.True(File.Exists(Path.Combine(refused, "DSS_FLDA", "A001.DS2")));
         }
 
         [Fact]

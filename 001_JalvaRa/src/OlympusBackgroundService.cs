@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Management;
 using System.Net.NetworkInformation;
 using PrileRex;
@@ -11,7 +12,7 @@ namespace JalvaRa
         private readonly IConfiguration _config;
 
         // Queue of detected devices waiting to be processed.
-        private readonly Queue<string> pendingDevices;
+        private readonly ConcurrentQueue<string> pendingDevices;
 
         public OlympusBackgroundService(PrileRexs prileRexs, ILogger<OlympusBackgroundService> logger,
             IConfiguration config)
@@ -19,7 +20,7 @@ namespace JalvaRa
             _services = prileRexs;
             _logger = logger;
             _config = config;
-            pendingDevices = new Queue<string>();
+            pendingDevices = new ConcurrentQueue<string>();
         }
 
         /// <summary>
@@ -57,7 +58,8 @@ namespace JalvaRa
                                     var saveLocation =
                                         _config.GetSection("OlympusSaveLocation").Get<List<string>>() ?? new List<string>();
                                     // Copying runs after the upload, so with DeleteFilesAfterCopy
-                                    // a file is uploaded before it is removed from the device.
+                                    // a file is uploaded before it is removed from the device; one
+                                    // that was not stays there.
                                     if (saveLocation!.Count > 0) await CopyFromDevice(devicePath, saveLocation, stoppingToken);
                                 }
                                 catch (Exception e)
@@ -87,11 +89,11 @@ namespace JalvaRa
             var tcs = new TaskCompletionSource<string>();
 
             // If a device was detected earlier and is waiting, return it.
-            if (pendingDevices.Count > 0)
+            if (pendingDevices.TryDequeue(out var pending))
             {
                 // Drives queued by an earlier network event are handed out one per call before any
                 // new watcher is created.
-                tcs.TrySetResult(pendingDevices.Dequeue());
+                tcs.TrySetResult(pending);
                 return tcs.Task;
             }
             else
@@ -138,7 +140,7 @@ namespace JalvaRa
                 NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailabilityChanged;
 
                 // Stop the watcher and unsubscribe when the cancellation token is signaled.
-                cancellationToken.Register(() =>
+                var registration = cancellationToken.Register(() =>
                 {
                     try
                     {
@@ -152,6 +154,15 @@ namespace JalvaRa
                         _logger.LogError(ex, "Error during cancellation.");
                     }
                 });
+
+                // However the wait ends, its watcher and registration are released, so that they
+                // do not pile up over the service's lifetime.
+                _ = tcs.Task.ContinueWith(_ =>
+                {
+                    registration.Dispose();
+                    watcher.Stop();
+                    watcher.Dispose();
+                }, TaskScheduler.Default);
             }
 
             return tcs.Task;
@@ -182,7 +193,8 @@ namespace JalvaRa
 
                             // Returns the first queued drive now; the rest are returned by the
                             // following WaitForNewDeviceAsync calls.
-                            tcs.TrySetResult(pendingDevices.Dequeue());
+                            if (pendingDevices.TryDequeue(out var first))
+                                tcs.TrySetResult(first);
                         }
                     }
                 }
@@ -235,13 +247,16 @@ namespace JalvaRa
                             // Copy the file
                             File.Copy(file, destinationFile, true);
 
-                            // Optional deletion if DeleteFilesAfterCopy flag is enabled.
-                            if (bool.Parse(_config["DeleteFilesAfterCopy"] ?? "false"))
+                            // Optional deletion if DeleteFilesAfterCopy flag is enabled, once the
+                            // last folder has its copy; while UseOlympus is on, only a file whose
+                            // marker shows it uploaded leaves the device.
+                            var uploadedMarker = file + ".uploaded";
+                            if (bool.Parse(_config["DeleteFilesAfterCopy"] ?? "false") && folderPath == folderPaths[^1]
+                                && (!bool.Parse(_config["UseOlympus"] ?? "true") || File.GetLastWriteTime(uploadedMarker) >= File.GetLastWriteTime(file)))
                             {
                                 File.Delete(file);
                                 // The marker is deleted with the file so that a later file of the
                                 // same name is not treated as already uploaded.
-                                var uploadedMarker = file + ".uploaded";
                                 if (File.Exists(uploadedMarker))
                                     File.Delete(uploadedMarker);
                             }

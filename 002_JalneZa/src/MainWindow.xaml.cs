@@ -22,17 +22,24 @@ namespace JalneZa
 
         /// <summary>
         /// The settings file is resolved against the working directory, not the executable folder.
-        /// Async void means exceptions from reading or parsing are not caught here.
+        /// It is only read, and a file that cannot be parsed leaves the defaults in the window.
         /// </summary>
         private async void LoadConfig()
         {
             if (File.Exists("appsettings.json"))
             {
-                using var stream = File.Open("appsettings.json", FileMode.Open);
+                using var stream = File.Open("appsettings.json", FileMode.Open, FileAccess.Read);
                 using var reader = new StreamReader(stream);
                 var json = await reader.ReadToEndAsync();
 
-                var config = JsonSerializer.Deserialize<Config>(json);
+                Config? config = null;
+                try
+                {
+                    config = JsonSerializer.Deserialize<Config>(json);
+                }
+                catch (JsonException)
+                {
+                }
                 if (config != null)
                 {
                     LorvivelEndpoint.Text = config.LorvivelEndpoint;
@@ -50,7 +57,17 @@ namespace JalneZa
         private async void SaveButton_Click(object sender, RoutedEventArgs e)
         {
             string jsonString;
-            using (var stream = File.Open("appsettings.json", FileMode.OpenOrCreate))
+            FileStream settingsFile;
+            try
+            {
+                settingsFile = File.Open("appsettings.json", FileMode.OpenOrCreate);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                MessageBox.Show("Nastavitev ni mogoče shraniti", "", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+            using (var stream = settingsFile)
             {
                 // An empty box splits to one empty string, so MonitorPaths is never an empty
                 // array. "C:\a;C:\b" becomes two entries.
@@ -93,9 +110,17 @@ namespace JalneZa
 
             using var pipeClient = new NamedPipeClientStream(".", "LorvivelControlPipe", PipeDirection.Out);
 
-            // ConnectAsync with no timeout waits until the service creates the pipe, so the save
-            // message only shows once a server has accepted the connection.
-            await pipeClient.ConnectAsync();
+            // The save message only shows once the service has accepted the connection; when it
+            // does not within five seconds, the window says so.
+            try
+            {
+                await pipeClient.ConnectAsync(5000);
+            }
+            catch (TimeoutException)
+            {
+                MessageBox.Show("Storitev se ne odziva", "", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             using var writer = new StreamWriter(pipeClient) { AutoFlush = true };
             await writer.WriteAsync(json);
 
