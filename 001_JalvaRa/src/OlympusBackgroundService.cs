@@ -35,8 +35,7 @@ namespace JalvaRa
                 try
                 {
                     // Wait for a new device to be detected.
-                    var newDevice = await WaitForNewDeviceAsync(stoppingToken);
-                    var devicePath = newDevice;
+                    var devicePath = await WaitForNewDeviceAsync(stoppingToken);
 
                     if (devicePath != null)
                     {
@@ -60,7 +59,7 @@ namespace JalvaRa
                                     // Copying runs after the upload, so with DeleteFilesAfterCopy
                                     // a file is uploaded before it is removed from the device; one
                                     // that was not stays there.
-                                    if (saveLocation!.Count > 0) await CopyFromDevice(devicePath, saveLocation, stoppingToken);
+                                    if (saveLocation.Count > 0) await CopyFromDevice(devicePath, saveLocation, stoppingToken);
                                 }
                                 catch (Exception e)
                                 {
