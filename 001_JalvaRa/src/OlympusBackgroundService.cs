@@ -185,9 +185,9 @@ namespace JalvaRa
                         if (olympusDrives.Any())
                         {
                             // Queue all found drives and return the first one.
-                            foreach (var extra in olympusDrives)
+                            foreach (var drive in olympusDrives)
                             {
-                                pendingDevices.Enqueue(extra);
+                                pendingDevices.Enqueue(drive);
                             }
 
                             // Returns the first queued drive now; the rest are returned by the
@@ -305,8 +305,8 @@ namespace JalvaRa
                         _logger.LogInformation("Found file: {File}", file);
 
                         // The marker path, not the audio path, is what is passed to GetService.
-                        var upload = await _services.GetService(uploadedFilePath).Upload(file, stoppingToken);
-                        if (upload)
+                        var uploaded = await _services.GetService(uploadedFilePath).Upload(file, stoppingToken);
+                        if (uploaded)
                         {
                             _logger.LogInformation("Uploaded file: {File}", file);
 
